@@ -1,7 +1,6 @@
 using Rhino;
 using Rhino.Commands;
 using Rhino.Input;
-using Rhino.Input.Custom;
 using Rhino.PlugIns;
 
 

@@ -75,9 +75,9 @@ namespace DrataNex.UI
                 Rows =
                 {
                     new TableRow(
-                        new TableCell(new Panel(), expand: true),     // left spacer
-                        new TableCell(brandLabel, expand: false),     // keep column shrink-wrapped
-                        new TableCell(new Panel(), expand: true)      // right spacer
+                        new TableCell(new Panel(), scaleWidth: true),     // left spacer
+                        new TableCell(brandLabel, scaleWidth: false),     // keep column shrink-wrapped
+                        new TableCell(new Panel(), scaleWidth: true)      // right spacer
                     )
                 }
             };
@@ -102,13 +102,13 @@ namespace DrataNex.UI
                 Rows =
                 {
                     new TableRow(
-                        new TableCell(logo, expand: false),
+                        new TableCell(logo, scaleWidth: false),
                         new TableCell(new StackLayout
                         {
                             Spacing = 6,
                             HorizontalContentAlignment = HorizontalAlignment.Stretch,
                             Items = { centeredInner, taglineParagraph }
-                        }, expand: true)
+                        }, scaleWidth: true)
                     )
                 }
             };
