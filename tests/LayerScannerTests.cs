@@ -17,7 +17,7 @@ namespace DrataNex.Tests
         file.Objects.AddPoint(new Point3d(1, 0, 0), on("DrataNex::Structure::Points"));
         file.Objects.AddPoint(new Point3d(2, 0, 0), on("DrataNex::Structure::Points"));
         file.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(3000, 4000, 0), on("DrataNex::Structure::Lines"));
-        file.Objects.AddPolyline(new[] { new Point3d(0, 0, 0), new Point3d(1000, 0, 0), new Point3d(1000, 3000, 0) }, on("DrataNex::Structure::Lines"));
+        file.Objects.AddPolyline(new[] { new Point3d(0, 0, 0), new Point3d(1000, 0, 0), new Point3d(1000, 3000, 0) }, on("DrataNex::Structure::Kinked"));
         file.Objects.AddBrep(Brep.CreateFromSurface(new PlaneSurface(Plane.WorldXY, new Interval(0, 2000), new Interval(0, 3000))), on("DrataNex::Envelope::Slab"));
         file.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 1000, 2000, 3000)), on("DrataNex::Envelope::Box"));
         file.Objects.AddExtrusion(Extrusion.Create(new Rectangle3d(Plane.WorldXY, 1000, 2000).ToNurbsCurve(), 3000, true), on("DrataNex::Envelope::Extrusion"));
@@ -32,7 +32,7 @@ namespace DrataNex.Tests
 
       Assert.True(scan.MasterLayerFound);
       Assert.Equal(
-        new[] { "Envelope::Box", "Envelope::Empty", "Envelope::Extrusion", "Envelope::Open", "Envelope::Slab", "Structure::Lines", "Structure::Points" },
+        new[] { "Envelope::Box", "Envelope::Empty", "Envelope::Extrusion", "Envelope::Open", "Envelope::Slab", "Structure::Kinked", "Structure::Lines", "Structure::Points" },
         scan.LeafLayerRows.Select(r => r.LayerDisplayName));
       var rows = scan.LeafLayerRows.ToDictionary(r => r.LayerDisplayName);
 
@@ -42,8 +42,9 @@ namespace DrataNex.Tests
       Assert.Equal(6.0, rows["Envelope::Extrusion"].SolidVolumeCubicMeters, 6);
       Assert.Equal(1, rows["Envelope::Slab"].SurfaceObjects);
       Assert.Equal(6.0, rows["Envelope::Slab"].SurfaceAreaSquareMeters, 6);
-      Assert.Equal(2, rows["Structure::Lines"].CurveObjects);
-      Assert.Equal(9.0, rows["Structure::Lines"].CurveLengthMeters, 6);
+      Assert.Equal(1, rows["Structure::Lines"].CurveObjects);
+      Assert.Equal(5.0, rows["Structure::Lines"].CurveLengthMeters, 6);
+      Assert.Equal(4.0, rows["Structure::Kinked"].CurveLengthMeters, 6);
       Assert.Equal(2, rows["Structure::Points"].PointsCount);
       Assert.Equal(1, rows["Envelope::Open"].OpenPolysurfaceObjects);
       Assert.Equal(0.0, rows["Envelope::Open"].SolidVolumeCubicMeters);
