@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using DrataNex.Commands;
+using DrataNex.UI;
+using Eto.Drawing;
 using Eto.Forms;
 using Rhino;
 using Rhino.Geometry;
@@ -49,6 +52,13 @@ namespace DrataNex.Tests
         Assert.StartsWith("== DrataNex\n[image]\nWelcome to DrataNex\nTip:", output);
         Assert.Contains("[Open documentation] [Continue]\n" + Summary + "\n", output);
       }
+
+      // A partial repaint lays the tagline out as a full one does.
+      var tagline = new WelcomeDialog().Children.OfType<Drawable>().Single();
+      tagline.Size = new Size(300, 54);
+      var full = Paint(tagline, new RectangleF(0, 0, 300, 54));
+      Assert.Equal("This 0,0", full[0]);
+      Assert.Equal(full, Paint(tagline, new RectangleF(100, 20, 50, 20)));
     }
 
     [Fact]
@@ -178,6 +188,15 @@ namespace DrataNex.Tests
       return output.ToString();
     }
 
+    /// <summary>Paints the control with the clip rectangle; returns each word drawn and where.</summary>
+    private static List<string> Paint(Drawable drawable, RectangleF clip)
+    {
+      var graphics = DispatchProxy.Create<Graphics.IHandler, MeasuringGraphics>();
+      var onPaint = typeof(Drawable).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance);
+      onPaint.Invoke(drawable, new object[] { new PaintEventArgs(new Graphics(graphics), clip) });
+      return ((MeasuringGraphics)(object)graphics).Drawn;
+    }
+
     private static (string, string) SplitAt(string text, string marker)
     {
       int at = text.IndexOf(marker);
@@ -202,6 +221,22 @@ namespace DrataNex.Tests
           action();
         }
         return lines.Count > 0 ? (string)lines.Dequeue() : null;
+      }
+    }
+
+    /// <summary>A Graphics handler that measures text at 10 units a character and records DrawText.</summary>
+    public class MeasuringGraphics : DispatchProxy
+    {
+      public readonly List<string> Drawn = new List<string>();
+
+      protected override object Invoke(MethodInfo method, object[] args)
+      {
+        if (method.Name == "MeasureString")
+          return new SizeF(10 * ((string)args[1]).Length, 10);
+        if (method.Name == "DrawText")
+          Drawn.Add(args[4] + " " + args[2] + "," + args[3]);
+        var type = method.ReturnType;
+        return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
       }
     }
   }

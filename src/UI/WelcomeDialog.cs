@@ -266,8 +266,8 @@ namespace DrataNex.UI
             public int MaxLines { get; set; } = 0; // 0 = unlimited
 
             /// <summary>
-            /// Lays text out on every paint from the current clip rectangle, so line breaks follow
-            /// the control's painted width rather than a cached layout.
+            /// Lays text out on every paint from the control's own size, so line breaks follow its
+            /// current width rather than a cached layout, and a partial repaint draws the same lines.
             /// </summary>
             protected override void OnPaint(PaintEventArgs e)
             {
@@ -286,8 +286,8 @@ namespace DrataNex.UI
                 if (string.IsNullOrWhiteSpace(text0)) return;
 
                 var font = Font ?? SystemFonts.Default();
-                var rect = e.ClipRectangle;
-                // Clamped to at least 1 so a zero-width clip still gives a positive limit; a word
+                var rect = new RectangleF(0, 0, Width, Height);
+                // Clamped to at least 1 so a zero width still gives a positive limit; a word
                 // wider than the limit then sits alone on its own line.
                 float maxWidth = Math.Max(1f, rect.Width);
 
@@ -382,7 +382,7 @@ namespace DrataNex.UI
                     }
 
                     y += lineHeight;
-                    // Stops drawing once the next line would start below the clip height, so
+                    // Stops drawing once the next line would start below the control's height, so
                     // Height 54 limits how many lines are visible whatever MaxLines is.
                     if (y > rect.Height) break; // clip to control height
                 }
