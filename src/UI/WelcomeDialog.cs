@@ -230,7 +230,7 @@ namespace DrataNex.UI
                 // Manifest resource names carry the default namespace and folder as dotted
                 // prefixes, so the match is by suffix; the dotted form is tried first so that a
                 // name merely ending in the same text does not win.
-                var resName = names.FirstOrDefault(n => n.EndsWith(".Logo_border.png", StringComparison.OrdinalIgnoreCase))
+                var resName = names.FirstOrDefault(n => n.EndsWith("." + LogoFileName, StringComparison.OrdinalIgnoreCase))
                            ?? names.FirstOrDefault(n => n.EndsWith(LogoFileName, StringComparison.OrdinalIgnoreCase));
                 if (string.IsNullOrWhiteSpace(resName)) return null;
 
@@ -276,14 +276,14 @@ namespace DrataNex.UI
                 var g = e.Graphics;
                 if (g == null) return;
 
-                var text0 = Text ?? string.Empty;
+                var text = Text ?? string.Empty;
                 // normalize whitespace: remove line breaks and collapse multiple spaces
-                text0 = text0.Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ");
+                text = text.Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ");
                 // Splitting on single spaces with empty entries removed collapses runs of spaces,
                 // so "a   b" becomes "a b" and every gap measures as one space.
-                text0 = string.Join(" ", text0.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)); // collapse
+                text = string.Join(" ", text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)); // collapse
 
-                if (string.IsNullOrWhiteSpace(text0)) return;
+                if (string.IsNullOrWhiteSpace(text)) return;
 
                 var font = Font ?? SystemFonts.Default();
                 var rect = new RectangleF(0, 0, Width, Height);
@@ -296,7 +296,7 @@ namespace DrataNex.UI
                 float spaceW = g.MeasureString(font, " ").Width;
 
                 // split on spaces only; preserves hyphen-tied words
-                var words = text0.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                var words = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 var lines = new System.Collections.Generic.List<System.Collections.Generic.List<string>>();
 
                 var cur = new System.Collections.Generic.List<string>();
@@ -376,8 +376,7 @@ namespace DrataNex.UI
                     {
                         var w = lineWords[wi];
                         g.DrawText(font, TextColor, x, y, w);
-                        float wW = g.MeasureString(font, w).Width;
-                        x += wW;
+                        x += g.MeasureString(font, w).Width;
                         if (wi < lineWords.Count - 1) x += spaceW + spaceAddedPerGap;
                     }
 
