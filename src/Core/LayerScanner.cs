@@ -214,16 +214,16 @@ namespace DrataNex.Core
 
             // Expected: "dratanex::SubLayer::Child" -> "SubLayer::Child"
             // If delimiter is "::" then master prefix is "dratanex::"
-            string pref1 = masterName + "::";
-            string pref2 = masterName + ":";
+            string doubleColonPrefix = masterName + "::";
+            string singleColonPrefix = masterName + ":";
 
             // The "::" prefix is tried before ":" because any path starting with "name::" also
             // starts with "name:".
-            if (fullPath.StartsWith(pref1, StringComparison.OrdinalIgnoreCase))
-                return fullPath.Substring(pref1.Length);
+            if (fullPath.StartsWith(doubleColonPrefix, StringComparison.OrdinalIgnoreCase))
+                return fullPath.Substring(doubleColonPrefix.Length);
 
-            if (fullPath.StartsWith(pref2, StringComparison.OrdinalIgnoreCase))
-                return fullPath.Substring(pref2.Length).TrimStart(':');
+            if (fullPath.StartsWith(singleColonPrefix, StringComparison.OrdinalIgnoreCase))
+                return fullPath.Substring(singleColonPrefix.Length).TrimStart(':');
 
             // Fallback: if full path equals master
             if (string.Equals(fullPath, masterName, StringComparison.OrdinalIgnoreCase))
