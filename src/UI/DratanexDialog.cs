@@ -722,8 +722,7 @@ namespace DrataNex.UI
       // Cancelling leaves the text box as it was.
       if (result == DialogResult.Ok)
       {
-        string path = dlg.FileName ?? "";
-        fileBox.Text = path;
+        fileBox.Text = dlg.FileName ?? "";
       }
     }
 
